@@ -1,0 +1,23 @@
+using System;
+using System.Windows.Forms;
+
+namespace Norlalor.LabelPrinterDesktop.Windows.Common;
+
+public static class FormExtensions
+{
+    /// <summary>
+    /// When called off the UI thread, Invoke blocks the caller until the action has run on the
+    /// form's thread.
+    /// </summary>
+    public static void PerformOnUIThread(this Form form, Action action)
+    {
+        if (form.InvokeRequired)
+        {
+            form.Invoke(action);
+        }
+        else
+        {
+            action();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Norlalor.LabelPrinterDesktop.Core.Printing;
+
+public interface ICopiesPrintModeProvider
+{
+    bool ShouldPrintCopiesAsPages();
+}

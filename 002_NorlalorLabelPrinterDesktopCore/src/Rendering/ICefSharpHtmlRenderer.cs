@@ -1,0 +1,6 @@
+namespace Norlalor.LabelPrinterDesktop.Core.Rendering;
+
+public interface ICefSharpHtmlRenderer
+{
+    void Initialize();
+}
