@@ -5,5 +5,5 @@ public static class PredicateExtensions
     /// <summary>
     /// inner runs on every call of the returned function.
     /// </summary>
-    public static Func<T, bool> Not<T>(Func<T, bool> inner) => x => !inner(x);
+    public static Func<T, bool> Not<T>(this Func<T, bool> inner) => x => !inner(x);
 }

@@ -15,6 +15,8 @@ using Serilog.Debugging;
 using Serilog.Events;
 using Serilog.Extensions.Hosting;
 using static Norlalor.LabelPrinterDesktop.Core.Logging.Otlp.OtlpBearerTokenProvider;
+using RemoteSink = Norlalor.LabelPrinterDesktop.Core.Logging.Remote.RemoteSink;
+using ServerConfig = Norlalor.LabelPrinterDesktop.Infrastructure.Configuration.ServerConfig;
 
 namespace Norlalor.LabelPrinterDesktop.Core.Logging;
 

@@ -15,7 +15,7 @@ public static class SerilogConfiguration
     {
         // The global minimum is Debug and each sink raises its own floor, so Debug events reach
         // only the console.
-        Log.Logger = new LoggerConfiguration()
+        Log.Logger = new Serilog.LoggerConfiguration()
             .MinimumLevel.Debug()
             .ConfigureConsole(LogEventLevel.Debug)   
             // File: Information and higher (Debug events are automatically filtered out)
@@ -33,14 +33,14 @@ public static class SerilogConfiguration
         });
     }
 
-    private static LoggerConfiguration ConfigureConsole(this LoggerConfiguration config, LogEventLevel minLevel)
+    private static Serilog.LoggerConfiguration ConfigureConsole(this Serilog.LoggerConfiguration config, LogEventLevel minLevel)
     {
         config.WriteTo.Console(minLevel);
         return config;
     }
 
-    private static LoggerConfiguration ConfigureFile(
-        this LoggerConfiguration config,
+    private static Serilog.LoggerConfiguration ConfigureFile(
+        this Serilog.LoggerConfiguration config,
         LogEventLevel minLevel,
         IServiceProvider provider)
     {
@@ -58,8 +58,8 @@ public static class SerilogConfiguration
         return config;
     }
     
-    private static LoggerConfiguration ConfigureRemote(
-        this LoggerConfiguration configuration,
+    private static Serilog.LoggerConfiguration ConfigureRemote(
+        this Serilog.LoggerConfiguration configuration,
         LogEventLevel minLevel,
         IServiceProvider provider)
     {

@@ -21,7 +21,7 @@ public class ServerEndpointsManager
         _options = options.Value;
     }
 
-    public ServerConfig? GetSelectedServer()
+    public Infrastructure.Configuration.ServerConfig? GetSelectedServer()
     {
         var selectedServerUriInStore = _settingsStore.ServerBaseUri.Get();
         if (selectedServerUriInStore is null)
@@ -34,7 +34,7 @@ public class ServerEndpointsManager
         return _options.Servers.FirstOrDefault(x => x.BaseUri == selectedServerUriInStore);
     }
 
-    private ServerConfig GetDefaultServer()
+    private Infrastructure.Configuration.ServerConfig GetDefaultServer()
     {
         var defaultServer = _options.Servers.FirstOrDefault(x => x.Default);
         if (defaultServer is null)
@@ -47,7 +47,7 @@ public class ServerEndpointsManager
         return defaultServer;
     }
 
-    public ServerConfig GetSelectedOrDefaultServer()
+    public Infrastructure.Configuration.ServerConfig GetSelectedOrDefaultServer()
     {
         return GetSelectedServer() ?? GetDefaultServer();
     }
@@ -86,7 +86,7 @@ public class ServerEndpointsManager
         _settingsStore.ServerBaseUri.Set(serverBaseUri);
     }
 
-    public ServerConfig[] GetServers()
+    public Infrastructure.Configuration.ServerConfig[] GetServers()
     {
         return _options.Servers;
     }

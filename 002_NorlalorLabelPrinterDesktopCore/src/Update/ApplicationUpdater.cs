@@ -157,7 +157,7 @@ public class ApplicationUpdater : IApplicationUpdater
 
     private async Task DownloadUpdate(DownloadableAppVersion version, string destinationPath, CancellationToken ct)
     {
-        await using var stream = await version.Download(ct);
+        using var stream = await version.Download(ct);
         await _fileSystem.WriteTo(destinationPath, stream, ct);
     }
 }

@@ -8,7 +8,7 @@ public class FileSystem : IFileSystem
 {
     public async Task WriteTo(string path, Stream source, CancellationToken ct)
     {
-        await using var file = new FileStream(path, FileMode.Create);
+        using var file = new FileStream(path, FileMode.Create);
         await source.CopyToAsync(file, ct);
     }
 

@@ -18,6 +18,7 @@ public class CachingHttpMessageHandler : DelegatingHandler
         this.clock = clock;
     }
 
+#if NET
     /// <summary>
     /// The synchronous path blocks on the async path, so both go through the same caching logic.
     /// </summary>
@@ -28,6 +29,7 @@ public class CachingHttpMessageHandler : DelegatingHandler
     {
         return SendAsync(request, ct).Result;
     }
+#endif
 
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request,
@@ -154,6 +156,6 @@ public class CachingHttpMessageHandler : DelegatingHandler
         // it is 1 hour × 4 = 4 hours. Revalidation updates the container in place and keeps this
         // expiration.
         var lifetime = response.Headers.CacheControl?.MaxAge ?? TimeSpan.FromHours(1);
-        cache.Set(uri, container, new MemoryCacheEntryOptions().SetSlidingExpiration(lifetime * 4));
+        cache.Set(uri, container, new MemoryCacheEntryOptions().SetSlidingExpiration(TimeSpan.FromTicks(lifetime.Ticks * 4)));
     }
 }

@@ -223,7 +223,8 @@ public class LabelFetcherClient : ILabelFetcherClient, IDisposable
     {
         // Covers 401 from the HTTP negotiate step and from the WebSocket handshake, the latter
         // recognised only by its message text.
-        return exception is HttpRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized } ||
+        // net48's HttpRequestException has no StatusCode; its message carries the status.
+        return exception is HttpRequestException && exception.Message.Contains("401 (Unauthorized)") ||
                exception is System.Net.WebSockets.WebSocketException && exception.Message.StartsWith("The server returned status code '401'");
     }
 
