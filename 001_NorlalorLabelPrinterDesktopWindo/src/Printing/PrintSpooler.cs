@@ -61,6 +61,8 @@ public class PrintSpooler : IPrintSpooler
         // same label name.
         string documentName = document.Name + Guid.NewGuid();
         printDocument.DocumentName = documentName;
+        // Workaround for Mono's printing: keeps DocumentName as the CUPS job title (no effect on Windows).
+        printDocument.PrintPage += MonoPrintingWorkaround.KeepDocumentName;
         printDocument.PrintPage += shouldPrintCopiesAsPages
             ? HandlePrintPageCopiesAsPages(document.Content, document.Copies)
             : HandleSinglePrintPage(document.Content);
