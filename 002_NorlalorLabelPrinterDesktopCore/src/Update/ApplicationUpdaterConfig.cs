@@ -8,7 +8,8 @@ public class ApplicationUpdaterConfig
 
     public string LocalAppDir { get; init; } = PathOptions.GetLocalAppDir();
 
-    public string ExecutableName { get; init; } = AppDomain.CurrentDomain.FriendlyName;
+    // The entry assembly is the program on both runtimes; under Mono FriendlyName keeps ".exe".
+    public string ExecutableName { get; init; } = Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly()?.Location ?? AppDomain.CurrentDomain.FriendlyName);
 
     public readonly string UpdateFileName = "update.zip";
     public readonly string UpdaterScriptFileName = "update.ps1";
@@ -18,7 +19,8 @@ public class ApplicationUpdaterConfig
 
     private static string GetDefaultInstallDirectory()
     {
-        var path = Environment.ProcessPath;
+        // Under Mono Environment.ProcessPath is the mono binary, so the entry assembly gives the folder.
+        var path = System.Reflection.Assembly.GetEntryAssembly()?.Location;
         if (path == null)
         {
             return Directory.GetCurrentDirectory();
