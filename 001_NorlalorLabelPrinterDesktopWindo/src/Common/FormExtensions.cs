@@ -20,4 +20,23 @@ public static class FormExtensions
             action();
         }
     }
+
+    /// <summary>
+    /// Closes the form on its UI thread; a form already closed and disposed is left alone.
+    /// </summary>
+    public static void SafeClose(this Form form)
+    {
+        if (form.IsDisposed || form.Disposing)
+        {
+            return;
+        }
+
+        form.PerformOnUIThread(() =>
+        {
+            if (!form.IsDisposed && !form.Disposing)
+            {
+                form.Close();
+            }
+        });
+    }
 }

@@ -1,3 +1,4 @@
+using Norlalor.LabelPrinterDesktop.Core.UI;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Norlalor.LabelPrinterDesktop.Windows.UI;

@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using Norlalor.LabelPrinterDesktop.Core.UI;
+using Norlalor.LabelPrinterDesktop.Windows.Common;
 using Norlalor.LabelPrinterDesktop.Windows.Settings;
 using Microsoft.Extensions.DependencyInjection;
 using SettingsInteractor = Norlalor.LabelPrinterDesktop.Core.Settings.SettingsInteractor;
