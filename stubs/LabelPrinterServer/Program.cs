@@ -193,7 +193,7 @@ class StubSettings
 {
     public int CountryId { get; set; }
     public string UnitId { get; set; } = "";
-    public bool SkipNegotiation { get; set; } = true;
+    public bool SkipNegotiation { get; set; } = false;
     public TimeSpan RegistrationLifetime { get; set; } = TimeSpan.FromMinutes(10);
     public string TemplatesFolder { get; set; } = "templates";
     public TimeSpan TemplateMaxAge { get; set; } = TimeSpan.FromMinutes(1);

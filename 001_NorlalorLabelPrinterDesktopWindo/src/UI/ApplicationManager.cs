@@ -36,6 +36,9 @@ public class ApplicationManager : IApplicationManager, IDisposable
     public void Exit()
     {
         Application.Exit();
+        // Workaround for Mono: a modal loop (the sign-in dialog) ends on the quit message without
+        // passing it on to the outer loop, as Windows does; the outer loop then exits on this one.
+        SynchronizationContext.Current?.Post(_ => Application.Exit(), null);
     }
 
     public void WatchActivationRequests()
