@@ -23,4 +23,4 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 export PATH="$root/stubs/PowerShell:$HOME/.dotnet/tools:$PATH"
 cd "$app_dir"
-exec mono Norlalor.LabelPrinterDesktop.exe "$@"
+exec mono "$app_dir/Norlalor.LabelPrinterDesktop.exe" "$@"

@@ -17,6 +17,7 @@ public class ApplicationManager : IApplicationManager, IDisposable
     private static readonly int WM_ACTIVATE = MessageEvents.RegisterWindowMessage("WM_ACTIVATE");
 
     private readonly CancellationTokenSource _applicationStoppingSource = new();
+    private SynchronizationContext? _uiContext;
 
     /// <summary>
     /// Empty delegates let the events be raised with no subscribers and no null check.
@@ -36,13 +37,20 @@ public class ApplicationManager : IApplicationManager, IDisposable
     public void Exit()
     {
         Application.Exit();
-        // Workaround for Mono: a modal loop (the sign-in dialog) ends on the quit message without
-        // passing it on to the outer loop, as Windows does; the outer loop then exits on this one.
-        SynchronizationContext.Current?.Post(_ => Application.Exit(), null);
+        // Workaround for Mono: its Application.Exit ends only the calling thread's message loop, and
+        // a modal loop (the sign-in dialog) takes the quit message without passing it on to the
+        // outer loop, as Windows does. So the exit runs again on the UI thread, twice.
+        _uiContext?.Post(_ =>
+        {
+            Application.Exit();
+            _uiContext.Post(_ => Application.Exit(), null);
+        }, null);
     }
 
     public void WatchActivationRequests()
     {
+        // Called on the UI thread; Exit uses its context under Mono.
+        _uiContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         MessageEvents.WatchMessage(WM_ACTIVATE);
     }
 
