@@ -36,11 +36,15 @@ public class ApplicationManager : IApplicationManager, IDisposable
 
     public void Exit()
     {
-        Application.Exit();
-        // Workaround for Mono: its Application.Exit ends only the calling thread's message loop, and
-        // a modal loop (the sign-in dialog) takes the quit message without passing it on to the
-        // outer loop, as Windows does. So the exit runs again on the UI thread, twice.
-        _uiContext?.Post(_ =>
+        // Workaround for Mono: its Application.Exit works only on the UI thread, and a modal loop
+        // (the sign-in dialog) takes the quit message without passing it on to the outer loop, as
+        // Windows does. So under Mono the exit runs on the UI thread, twice.
+        if (_uiContext is null || Type.GetType("Mono.Runtime") is null)
+        {
+            Application.Exit();
+            return;
+        }
+        _uiContext.Post(_ =>
         {
             Application.Exit();
             _uiContext.Post(_ => Application.Exit(), null);
