@@ -10,7 +10,8 @@ app_dir="${1:-$root/001_NorlalorLabelPrinterDesktopWindo/bin/Debug/net48}"
 shift || true
 server_url="${LABEL_PRINTER_SERVER_URL:-http://127.0.0.1:5080}"
 
-dotnet build LabelPrinterDesktop.slnx -v q -nologo
+dotnet build 001_NorlalorLabelPrinterDesktopWindo -v q -nologo
+dotnet build stubs/LabelPrinterServer -v q -nologo
 if ! curl -s -o /dev/null "$server_url/stub/received"; then
     dotnet run --no-build --project stubs/LabelPrinterServer -- --urls "$server_url" > /tmp/label-printer-server.log 2>&1 &
     until curl -s -o /dev/null "$server_url/stub/received"; do sleep 0.5; done
