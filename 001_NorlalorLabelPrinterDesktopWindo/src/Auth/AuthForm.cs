@@ -6,7 +6,11 @@ namespace Norlalor.LabelPrinterDesktop.Windows.Auth;
 
 /// <summary>
 /// Sign-in (device pairing) dialog: the server choice, the code to enter on the server and the
-/// error text. The presenter calls it from the polling task's thread as well as from the UI thread.
+/// error text. The presenter calls it from the polling task's thread as well as from the UI thread:
+/// once the window exists each call runs on its thread; before that (the dialog is shown later, from
+/// the settings window's message loop) a call only stores the values, which the window shows when it
+/// is created. The window is not made in the constructor: the activator can be called on a worker
+/// thread when the token is removed, and a window belongs to the thread that makes it.
 /// </summary>
 public class AuthForm : Form, IAuthView
 {
@@ -25,43 +29,28 @@ public class AuthForm : Form, IAuthView
 
     public string PinCode
     {
-        set => OnUIThread(() => pinCodeLabel.Text = value);
+        set => this.PerformOnUIThreadUnlessDisposed(() => pinCodeLabel.Text = value);
     }
 
     public string Error
     {
-        set => OnUIThread(() => errorLabel.Text = value);
+        set => this.PerformOnUIThreadUnlessDisposed(() => errorLabel.Text = value);
     }
 
     public int SelectedServerIndex
     {
-        set => OnUIThread(() => serverComboBox.SelectedIndex = value);
+        set => this.PerformOnUIThreadUnlessDisposed(() => serverComboBox.SelectedIndex = value);
     }
 
     public object? SelectedServer => (serverComboBox.SelectedItem as ComboBoxItem<ServerConfig>)?.Value;
 
-    public void SetServers(ServerConfig[] servers) => OnUIThread(() =>
+    public void SetServers(ServerConfig[] servers) => this.PerformOnUIThreadUnlessDisposed(() =>
     {
         serverComboBox.Items.Clear();
         serverComboBox.Items.AddRange(servers.Select(x => (object)new ComboBoxItem<ServerConfig>(x.Name, x)).ToArray());
     });
 
     public void Complete() => this.SafeClose();
-
-    /// <summary>
-    /// Once the window exists the action runs on its thread. Before that (the dialog is shown
-    /// later, from the settings window's message loop) it runs here and only stores the values,
-    /// which the window shows when it is created. The window is not made in the constructor: the
-    /// activator can be called on a worker thread when the token is removed, and a window belongs
-    /// to the thread that makes it.
-    /// </summary>
-    private void OnUIThread(Action action)
-    {
-        if (!IsDisposed)
-        {
-            this.PerformOnUIThread(action);
-        }
-    }
 
     private void HandleServerComboBoxSelectedIndexChanged(object? sender, EventArgs e)
     {

@@ -22,6 +22,18 @@ public static class FormExtensions
     }
 
     /// <summary>
+    /// As PerformOnUIThread, but a disposed form is skipped. Before the handle exists the action
+    /// runs on the calling thread.
+    /// </summary>
+    public static void PerformOnUIThreadUnlessDisposed(this Form form, Action action)
+    {
+        if (!form.IsDisposed)
+        {
+            form.PerformOnUIThread(action);
+        }
+    }
+
+    /// <summary>
     /// Closes the form on its UI thread; a form already closed and disposed is left alone.
     /// </summary>
     public static void SafeClose(this Form form)

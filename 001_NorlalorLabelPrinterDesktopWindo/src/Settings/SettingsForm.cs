@@ -41,7 +41,7 @@ public class SettingsForm : Form, ISettingsView
     public void SetConnectedPrinters(IEnumerable<string> printerNames)
     {
         var names = printerNames.ToArray();
-        OnUIThread(() =>
+        this.PerformOnUIThreadUnlessDisposed(() =>
         {
             errorLabel.Text = string.Empty;
             if (!names.SequenceEqual(_connectedPrinters))
@@ -55,7 +55,7 @@ public class SettingsForm : Form, ISettingsView
     public void SetPrinters(PrinterSettings[] printers)
     {
         var sorted = printers.OrderBy(x => x, PrinterSettingsComparer).ToArray();
-        OnUIThread(() =>
+        this.PerformOnUIThreadUnlessDisposed(() =>
         {
             _printers = sorted;
             ShowPrinters();
@@ -64,15 +64,7 @@ public class SettingsForm : Form, ISettingsView
 
     public void DisplayPrinterRefreshError()
     {
-        OnUIThread(() => errorLabel.Text = "The list of connected printers could not be read.");
-    }
-
-    private void OnUIThread(Action action)
-    {
-        if (!IsDisposed)
-        {
-            this.PerformOnUIThread(action);
-        }
+        this.PerformOnUIThreadUnlessDisposed(() => errorLabel.Text = "The list of connected printers could not be read.");
     }
 
     private void ShowPrinters()
