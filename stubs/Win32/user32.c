@@ -3,8 +3,8 @@
  * libuser32.so next to the exe so Mono's DllImport("user32.dll") finds it:
  *   gcc -shared -fPIC -o libuser32.so user32.c
  * RegisterWindowMessage gives every name a stable id in 0xC000..0xFFFF (case-insensitive, like
- * Windows), so every process agrees on it. Messages do not cross processes here: Post/SendMessage
- * accept the call and deliver nothing.
+ * Windows), so every process agrees on it. Messages do not cross processes here: PostMessage
+ * accepts the call and delivers nothing.
  */
 #include <stddef.h>
 #include <stdint.h>
@@ -15,13 +15,11 @@ typedef uint16_t WCHAR;
 #define ERROR_INVALID_PARAMETER 87
 
 /* FNV-1a over the upper-cased code units, folded into the 0x4000 ids Windows hands out. */
-static unsigned int message_id(const void *name, int wide)
+static unsigned int message_id(const WCHAR *name)
 {
     uint32_t hash = 2166136261u;
-    for (size_t i = 0;; i++) {
-        uint32_t c = wide ? ((const WCHAR *)name)[i] : ((const unsigned char *)name)[i];
-        if (c == 0)
-            break;
+    for (size_t i = 0; name[i] != 0; i++) {
+        uint32_t c = name[i];
         if (c >= 'a' && c <= 'z')
             c -= 'a' - 'A';
         hash = (hash ^ c) * 16777619u;
@@ -36,17 +34,7 @@ unsigned int RegisterWindowMessageW(const WCHAR *name)
         errno = ERROR_INVALID_PARAMETER;
         return 0;
     }
-    return message_id(name, 1);
-}
-
-/* UINT RegisterWindowMessageA(LPCSTR): the same id as the W form for ASCII names. */
-unsigned int RegisterWindowMessageA(const char *name)
-{
-    if (name == NULL || name[0] == 0) {
-        errno = ERROR_INVALID_PARAMETER;
-        return 0;
-    }
-    return message_id(name, 0);
+    return message_id(name);
 }
 
 /* BOOL PostMessage(HWND, UINT, WPARAM, LPARAM): queued for no one, reported as posted. */
@@ -54,31 +42,4 @@ int PostMessageW(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
 {
     (void)hwnd; (void)msg; (void)wparam; (void)lparam;
     return 1;
-}
-
-int PostMessageA(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
-{
-    return PostMessageW(hwnd, msg, wparam, lparam);
-}
-
-int PostMessage(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
-{
-    return PostMessageW(hwnd, msg, wparam, lparam);
-}
-
-/* LRESULT SendMessage(HWND, UINT, WPARAM, LPARAM): no window handles it, so the result is 0. */
-intptr_t SendMessageW(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
-{
-    (void)hwnd; (void)msg; (void)wparam; (void)lparam;
-    return 0;
-}
-
-intptr_t SendMessageA(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
-{
-    return SendMessageW(hwnd, msg, wparam, lparam);
-}
-
-intptr_t SendMessage(void *hwnd, unsigned int msg, intptr_t wparam, intptr_t lparam)
-{
-    return SendMessageW(hwnd, msg, wparam, lparam);
 }
