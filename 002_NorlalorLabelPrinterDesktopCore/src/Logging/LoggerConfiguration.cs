@@ -15,7 +15,6 @@ using Serilog.Debugging;
 using Serilog.Events;
 using Serilog.Extensions.Hosting;
 using static Norlalor.LabelPrinterDesktop.Core.Logging.Otlp.OtlpBearerTokenProvider;
-using RemoteSink = Norlalor.LabelPrinterDesktop.Core.Logging.Remote.RemoteSink;
 using ServerConfig = Norlalor.LabelPrinterDesktop.Infrastructure.Configuration.ServerConfig;
 
 namespace Norlalor.LabelPrinterDesktop.Core.Logging;
@@ -114,7 +113,7 @@ public static class LoggerConfiguration {
 
     private static void ConfigureRemote(this Serilog.LoggerConfiguration configuration, LogEventLevel minLevel,
         IServiceProvider provider) {
-        var remoteSink = ActivatorUtilities.CreateInstance<RemoteSink>(provider);
+        var remoteSink = ActivatorUtilities.CreateInstance<Remote.RemoteSink>(provider);
         // Up to 100 events per batch or one send every 3 s. The first event also waits for the
         // period. Events beyond 10,000 queued are dropped.
         var batchingOptions = new BatchingOptions {
