@@ -221,9 +221,8 @@ public class LabelFetcherClient : ILabelFetcherClient, IDisposable
 
     private static bool AuthorizationFailed(Exception exception)
     {
-        // Covers 401 from the HTTP negotiate step and from the WebSocket handshake, the latter
-        // recognised only by its message text.
-        // net48's HttpRequestException has no StatusCode; its message carries the status.
+        // Covers 401 from the HTTP negotiate step and from the WebSocket handshake, both recognised
+        // by their message text: net48's HttpRequestException has no StatusCode.
         return exception is HttpRequestException && exception.Message.Contains("401 (Unauthorized)") ||
                exception is System.Net.WebSockets.WebSocketException && exception.Message.StartsWith("The server returned status code '401'");
     }
