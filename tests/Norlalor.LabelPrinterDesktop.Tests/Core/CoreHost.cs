@@ -114,10 +114,10 @@ internal sealed class FakeClock : IClock
 
 /// <summary>The views, activators, platform services and printing parts that 001 provides.</summary>
 internal sealed class FakeWindows : IAuthView, ISettingsView, ISettingsAuthActivator, ISettingsUpdateNotificationActivator, IApplicationUpdater,
-    IApplicationManager, IErrorLocalizer, IClientInfoProvider, IDataProtector, IHtmlRenderer, IDocumentRenderer, IPrintSpooler
+    IApplicationManager, IErrorLocalizer, IClientInfoProvider, IDataProtector, IHtmlRenderer, IDocumentRenderer, IPrintSpooler, IRootSettingsActivator
 {
     public volatile string? PinCode, Error;
-    public int Completed, AuthActivations;
+    public int Completed, AuthActivations, SettingsActivations, Exits, Restarts;
     public object? SelectedServer { get; set; }
     public string[] ConnectedPrinters = { "Zebra", "Argox" };
     public readonly List<string[]> ShownConnectedPrinters = new();
@@ -147,6 +147,7 @@ internal sealed class FakeWindows : IAuthView, ISettingsView, ISettingsAuthActiv
 
     IDisposable ISettingsAuthActivator.Activate(Action handleDeactivationRequested) { Interlocked.Increment(ref AuthActivations); return new Window(); }
     IDisposable ISettingsUpdateNotificationActivator.Activate() => new Window();
+    IDisposable IRootSettingsActivator.Activate(Action handleDeactivationRequested) { Interlocked.Increment(ref SettingsActivations); return new Window(); }
     private sealed class Window : IDisposable { public void Dispose() { } }
     void IApplicationUpdater.WatchUpdates() { }
     public event EventHandler? UpdateStarted { add { } remove { } }
@@ -154,8 +155,8 @@ internal sealed class FakeWindows : IAuthView, ISettingsView, ISettingsAuthActiv
     CancellationToken IApplicationManager.ApplicationStopping => CancellationToken.None;
     public event EventHandler? SessionEndRequested { add { } remove { } }
     public event EventHandler? ActivationRequested { add { } remove { } }
-    void IApplicationManager.Exit() { }
-    void IApplicationManager.Restart() { }
+    void IApplicationManager.Exit() => Interlocked.Increment(ref Exits);
+    void IApplicationManager.Restart() => Interlocked.Increment(ref Restarts);
     void IApplicationManager.WatchActivationRequests() { }
     void IApplicationManager.PreventAutomaticSleep() { }
     void IApplicationManager.NotifyApplicationStopping() { }
