@@ -22,10 +22,13 @@ public class DocumentRenderer : IDocumentRenderer
         var needsRotating = IsLandscape(pixels.Width, pixels.Height) != IsLandscape(width, height);
         if (needsRotating)
         {
-            return GetImage(RotateClockwise(pixels));
+            pixels = RotateClockwise(pixels);
         }
 
-        return image;
+        ConvertToGrayscale(pixels);
+        ApplyAtkinsonDithering(pixels, BlackWhitePalette);
+
+        return GetImage(pixels);
     }
 
     /// <summary>
