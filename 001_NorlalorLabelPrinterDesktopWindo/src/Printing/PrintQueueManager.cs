@@ -100,7 +100,7 @@ public class PrintQueueManager : IPrintQueueManager
             // The callback is dropped before cancelling, so a cancelled job never runs its success
             // action when it leaves the queue. Untracked jobs are cancelled as well, just without
             // the log entry.
-            if (_actionByDocumentName.TryRemove(job.Name, out _))
+            if (job.Name != null && _actionByDocumentName.TryRemove(job.Name, out _))
             {
                 _logger.StaleDocumentCancellationStarted(job.Name);
             }
@@ -136,8 +136,8 @@ public class PrintQueueManager : IPrintQueueManager
         // Keys is a copy, so callbacks added or removed during the loop do not disturb it.
         foreach (var documentName in _actionByDocumentName.Keys)
         {
-            // Exact, case-sensitive name match.
-            if (!allPrinterJobs.Any(job => job.Name.Equals(documentName)))
+            // Exact, case-sensitive name match; a job without a name matches no document.
+            if (!allPrinterJobs.Any(job => documentName.Equals(job.Name)))
             {
                 // Документ был перенесен из очереди печатающего устройства в очередь обработки принтера
 

@@ -12,14 +12,23 @@ public class PrinterJobsInfoProvider : IPrinterJobsInfoProvider
     public PrintJobsCollection GetPrintJobInfoCollection(string printerName)
     {
         var printServer = new PrintServer();
-        var printQueue = new PrintQueue(printServer, printerName, PrintSystemDesiredAccess.UsePrinter);
+        try
+        {
+            var printQueue = new PrintQueue(printServer, printerName, PrintSystemDesiredAccess.UsePrinter);
 
-        // Jobs are read once here. The Select is lazy, so new PrintJob wrappers are built on each
-        // enumeration.
-        var printerJobs = printQueue.GetPrintJobInfoCollection().ToArray();
-        var printJobInfoCollection = printerJobs.Select(job => new PrintJob(job));
+            // Jobs are read once here. The Select is lazy, so new PrintJob wrappers are built on each
+            // enumeration.
+            var printerJobs = printQueue.GetPrintJobInfoCollection().ToArray();
+            var printJobInfoCollection = printerJobs.Select(job => new PrintJob(job));
 
-        return new PrintJobsCollection(printJobInfoCollection, printServer, [printQueue]);
+            return new PrintJobsCollection(printJobInfoCollection, printServer, [printQueue]);
+        }
+        catch
+        {
+            // A printer that cannot be opened leaves no collection to own the print server.
+            printServer.Dispose();
+            throw;
+        }
     }
 
     public PrintJobsCollection GetAllPrintersJobInfoCollection()

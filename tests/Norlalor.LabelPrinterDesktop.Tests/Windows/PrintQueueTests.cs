@@ -18,14 +18,14 @@ public sealed class PrintQueueTests : IClock, IPrinterJobsInfoProvider, IDisposa
     private volatile bool _stopped;
     private int _reads;
 
-    private sealed class Job(string printer, string name, int minutesOld, bool printed = false, bool deleting = false) : IPrintJob
+    private sealed class Job(string printer, string? name, int minutesOld, bool printed = false, bool deleting = false) : IPrintJob
     {
         public readonly string Printer = printer;
         public volatile bool Cancelled;
         public bool IsPrinted => printed;
         public bool IsDeleting => deleting;
         public DateTime TimeJobSubmitted => Now.AddMinutes(-minutesOld);
-        public string Name => name;
+        public string? Name => name;
         public void Cancel() => Cancelled = true;
     }
 
@@ -34,6 +34,7 @@ public sealed class PrintQueueTests : IClock, IPrinterJobsInfoProvider, IDisposa
     {
         var doc = Add("P2", "doc");
         Add("P1", "Doc");
+        Add("P1", null);
         var runs = 0;
         Start().ManageDocument("doc", () => Interlocked.Increment(ref runs) == 1 ? throw new IOException() : Task.CompletedTask);
         await Passes(3);
@@ -67,7 +68,7 @@ public sealed class PrintQueueTests : IClock, IPrinterJobsInfoProvider, IDisposa
         return manager;
     }
 
-    private Job Add(string printer, string name, int minutesOld = 0, bool printed = false, bool deleting = false)
+    private Job Add(string printer, string? name, int minutesOld = 0, bool printed = false, bool deleting = false)
     {
         var job = new Job(printer, name, minutesOld, printed, deleting);
         lock (_jobs) _jobs.Add(job);
