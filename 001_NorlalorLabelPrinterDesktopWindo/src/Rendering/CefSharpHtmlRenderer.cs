@@ -76,9 +76,10 @@ public sealed class CefSharpHtmlRenderer : IHtmlRenderer, ICefSharpHtmlRenderer,
 
     public void Dispose()
     {
-        // The browser and request context are released before Cef.Shutdown, which must come last.
-        _requestContext?.Dispose();
+        // The browser is released before the request context it uses, and both before
+        // Cef.Shutdown, which must come last.
         _browser?.Dispose();
+        _requestContext?.Dispose();
 
         _requestContext = null;
         _browser = null;
