@@ -87,6 +87,21 @@ public class LabelTests
         Assert.Equal(printed, host.Ui.Queue.Count);
     }
 
+    [Fact]
+    public async Task A_label_id_delivered_again_while_the_first_is_still_rendering_is_not_printed_twice()
+    {
+        using var host = new CoreHost(CoreHost.Settings()).Start();
+        using var rendering = new ManualResetEventSlim();
+        host.Ui.Render = _ => { rendering.Wait(); return new byte[] { 1 }; };
+        var processor = host.Get<ILabelProcessor>();
+        var first = Task.Run(() => processor.HandleLabel(TestLabel("a"), Zebra, _ => Task.CompletedTask, default));
+        await CoreHost.Until(() => host.Ui.Html.Count == 1);
+        var second = processor.HandleLabel(TestLabel("a"), Zebra, _ => Task.CompletedTask, default);
+        rendering.Set();
+        await Task.WhenAll(first, second);
+        Assert.Single(host.Ui.Queue);
+    }
+
     private sealed class Next(Func<CancellationToken, Task> handle) : ILabelProcessor
     {
         public Task Stop(CancellationToken ct) => Task.CompletedTask;
@@ -156,7 +171,13 @@ public class LabelTests
         public event EventHandler<LabelReceivingStoppedEventArgs>? Stopped;
         public event EventHandler<LabelReceivedEventArgs>? LabelReceived;
         public Task Start(string authToken, CancellationToken ct) { lock (Starts) Starts.Add(authToken); return Task.CompletedTask; }
-        public Task Stop(CancellationToken ct) { Raise(LabelReceivingStoppedEventArgs.Gracefully); return Task.CompletedTask; }
+        public bool StopFails;
+        public Task Stop(CancellationToken ct)
+        {
+            if (StopFails) throw new IOException("network");
+            Raise(LabelReceivingStoppedEventArgs.Gracefully);
+            return Task.CompletedTask;
+        }
         public Task ConfirmLabelPrinting(string labelId, int labelType, CancellationToken ct) { Confirmed.Add((labelId, labelType)); return Task.CompletedTask; }
         public void Raise(LabelReceivingStoppedEventArgs e) => Stopped?.Invoke(this, e);
         public void Receive(Label label, PrinterSettings printer) => LabelReceived?.Invoke(this, new LabelReceivedEventArgs(label, printer));
@@ -189,6 +210,7 @@ public class LabelTests
     [InlineData("unhandled", 2, "tok")]
     [InlineData("token rejected", 1, null)]
     [InlineData("stopped by the program", 1, "tok")]
+    [InlineData("stop failed, started again", 1, "tok")]
     public async Task Label_receiving_restarts_after_unplanned_stops_and_signs_out_on_a_rejected_token(string stop, int starts, string? token)
     {
         var (host, client) = Fetching("tok");
@@ -198,6 +220,13 @@ public class LabelTests
         if (stop == "unhandled") client.Raise(LabelReceivingStoppedEventArgs.UnhandledException);
         if (stop == "token rejected") client.Raise(LabelReceivingStoppedEventArgs.AuthTokenRejected);
         if (stop == "stopped by the program") await fetcher.Stop(default);
+        if (stop == "stop failed, started again")
+        {
+            client.StopFails = true;
+            await Assert.ThrowsAsync<IOException>(() => fetcher.Stop(default));
+            var start = fetcher.Start(default);
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(2000)));
+        }
         await Task.Delay(200);
         Assert.Equal(starts, client.Starts.Count);
         Assert.Equal(token, host.Get<IAuthTokenStore>().GetAuthToken());

@@ -42,16 +42,25 @@ public class DeduplicationFilter: ILabelProcessor
             return;
         }
         
-        // The entry is stored only when disposed, after the next handler returns. If that handler
-        // throws, nothing is stored and the same id can be handled again.
+        // The entry is stored when disposed, before the next handler runs, so a second delivery
+        // during rendering or printing is dropped. If that handler throws, the entry is removed and
+        // the same id can be handled again.
         var entry = _cache.CreateEntry(label.LabelId);
         // Each lookup hit resets the window. A label repeated every 5 minutes with the 10-minute
         // default never expires.
         entry.SlidingExpiration = _options.Expiration;
         // Only the presence of the key matters.
         entry.Value = null!;
-        await _next.HandleLabel(label, printerSettings, onSuccess, ct);
         entry.Dispose();
+        try
+        {
+            await _next.HandleLabel(label, printerSettings, onSuccess, ct);
+        }
+        catch
+        {
+            _cache.Remove(label.LabelId);
+            throw;
+        }
     }
 }
 

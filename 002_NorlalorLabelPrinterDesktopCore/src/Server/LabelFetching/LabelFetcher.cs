@@ -17,8 +17,9 @@ namespace Norlalor.LabelPrinterDesktop.Core.Server.LabelFetching;
 public sealed class LabelFetcher : IDisposable
 {
     /// <summary>
-    /// StopClient acquires this lock but never releases it; HandleLabelReceivingStopped releases it
-    /// on seeing Stopping, so a start waits until the client has reported its stop.
+    /// StopClient acquires this lock and releases it only when the client's Stop throws;
+    /// otherwise HandleLabelReceivingStopped releases it on seeing Stopping, so a start waits until
+    /// the client has reported its stop.
     /// </summary>
     private readonly SemaphoreSlim _startStopSemaphore = new(1, 1);
     private readonly LabelFetcherRestartPolicy _restartPolicy = new();
@@ -143,7 +144,18 @@ public sealed class LabelFetcher : IDisposable
         await AcquireStartStopLock();
 
         _clientState = ClientState.Stopping;
-        await _labelFetcherClient.Stop(ct);
+        try
+        {
+            await _labelFetcherClient.Stop(ct);
+        }
+        catch when (_clientState == ClientState.Stopping)
+        {
+            // The client reported no stop, so it still counts as started and the lock is released
+            // here.
+            _clientState = ClientState.Started;
+            ReleaseStartStopLock();
+            throw;
+        }
         
         // in case label receiving is stopped, HandleLabelReceivingStopped method will change state
     }
