@@ -119,15 +119,18 @@ public class AuthInteractor : IDisposable
                 _presenter.ShowError(ErrorCode.DeviceRegistrationFailed);
             }
 
-            // Cancellation falls through to here too, so a cancelled loop still waits once and
-            // consumes a round.
+            // Cancellation falls through to here too, so a cancelled loop still waits once, but
+            // it consumes no round of the loop that replaced it.
             await _clock.Delay(RegistrationAttemptsDelayInterval);
-            _currentRetryCount++;
+            if (!ct.IsCancellationRequested)
+            {
+                _currentRetryCount++;
+            }
         }
 
         // Only exhaustion clears the code and shows the limit error; cancelled or completed loops
         // leave the view alone.
-        if (_currentRetryCount >= RetryLimit)
+        if (!ct.IsCancellationRequested && _currentRetryCount >= RetryLimit)
         {
             _presenter.ResetCode();
             _presenter.ShowError(ErrorCode.RegistrationAttemptsLimitExceeded);

@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Norlalor.LabelPrinterDesktop.Core.Auth;
 using Norlalor.LabelPrinterDesktop.Core.Printing;
+using Norlalor.LabelPrinterDesktop.Core.Server;
 using Norlalor.LabelPrinterDesktop.Core.Server.Auth;
 
 namespace Norlalor.LabelPrinterDesktop.Tests;
@@ -74,6 +75,24 @@ public class AuthTests
         Assert.Equal((pin, error, completed), (host.Ui.PinCode, host.Ui.Error, host.Ui.Completed));
         Assert.Equal(rounds + 1, host.Http.To("/auth/devices/register").Length);
         Assert.Equal(completed == 1 ? "new-token" : null, host.Get<IAuthTokenStore>().GetAuthToken());
+    }
+
+    [Fact]
+    public async Task Choosing_another_server_near_the_attempts_limit_leaves_the_new_session_polling_without_the_limit_error()
+    {
+        using var host = Unregistered(Pending);
+        var aChecks = 0;
+        host.Http.Reply = c => c.Uri.AbsolutePath.EndsWith("/register") ? FakeHttp.Json(Registered)
+            : FakeHttp.Json(c.Uri.Host == "a.test" && Interlocked.Increment(ref aChecks) <= 2 ? Failed : Pending);
+        using var scope = host.Provider.CreateScope();
+        scope.ServiceProvider.GetRequiredService<AuthInteractor>().Activate();
+        await CoreHost.Until(() => Volatile.Read(ref aChecks) > 3);
+
+        host.Ui.SelectServer(host.Get<ServerEndpointsManager>().GetServers()[1]);
+        await CoreHost.Until(() => host.Http.To("/auth/devices/check-registration").Count(c => c.Uri.Host == "b.test") > 20);
+        // The cancelled loop ends within milliseconds; it must not show the limit error then.
+        await Assert.ThrowsAsync<TimeoutException>(() => CoreHost.Until(() => host.Ui.Error != "", 1000));
+        Assert.Equal("0042", host.Ui.PinCode);
     }
 
     internal static string Jwt(string payload) => B64("""{"alg":"none","typ":"JWT"}""") + "." + B64(payload) + ".";

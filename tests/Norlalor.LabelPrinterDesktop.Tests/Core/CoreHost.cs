@@ -131,7 +131,8 @@ internal sealed class FakeWindows : IAuthView, ISettingsView, ISettingsAuthActiv
     void IAuthView.Complete() => Interlocked.Increment(ref Completed);
     void IAuthView.SetServers(Infrastructure.Configuration.ServerConfig[] servers) { }
     int IAuthView.SelectedServerIndex { set { } }
-    public event EventHandler? ServerSelected { add { } remove { } }
+    public event EventHandler? ServerSelected;
+    public void SelectServer(object server) { SelectedServer = server; ServerSelected?.Invoke(this, EventArgs.Empty); }
 
     void ISettingsView.SetConnectedPrinters(IEnumerable<string> printerNames) { lock (this) ShownConnectedPrinters.Add(printerNames.ToArray()); }
     void ISettingsView.SetPrinters(PrinterSettings[] printers) { lock (this) ShownPrinters.Add(printers); }
