@@ -8,15 +8,16 @@ public class TemplatePatcher
 
     /// <summary>
     /// Order matters. The "; " variants run first so the trailing space goes too. The "}" variants
-    /// run last and catch a final declaration with no semicolon while keeping the brace.
+    /// run last and catch a final declaration with no semicolon while keeping the brace. The
+    /// "transform:" variants skip text-transform, which is another property.
     /// </summary>
     private static readonly IEnumerable<PatternReplacementPair> PatternReplacementPairs = new[]
     {
-        new PatternReplacementPair("transform:.*?; ", string.Empty),
-        new PatternReplacementPair("transform:.*?;", string.Empty),
+        new PatternReplacementPair("(?<!text-)transform:.*?; ", string.Empty),
+        new PatternReplacementPair("(?<!text-)transform:.*?;", string.Empty),
         new PatternReplacementPair("transform-origin:.*?; ", string.Empty),
         new PatternReplacementPair("transform-origin:.*?;", string.Empty),
-        new PatternReplacementPair("transform:.*?}", "}"),
+        new PatternReplacementPair("(?<!text-)transform:.*?}", "}"),
         new PatternReplacementPair("transform-origin:.*?}", "}")
     };
 

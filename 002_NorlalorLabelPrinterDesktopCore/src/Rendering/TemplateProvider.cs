@@ -50,10 +50,11 @@ public class TemplateProvider : ITemplateProvider
         // Renaming or moving the embedded file requires updating this name, or the lookup returns
         // null and throws.
         const string path = "Norlalor.LabelPrinterDesktop.Core.Rendering.TestLabelTemplate.html";
-        var html = new StreamReader(
+        using var reader = new StreamReader(
             Assembly.GetExecutingAssembly().GetManifestResourceStream(path)
             ?? throw new InvalidOperationException()
-        ).ReadToEnd();
+        );
+        var html = reader.ReadToEnd();
         // The embedded test template is compiled without TemplatePatcher.
         return Template.Compile(html);
     }
@@ -82,12 +83,12 @@ public class TemplateProvider : ITemplateProvider
         {
             return await _client.GetTemplateInfo(serverBaseUri, label.TemplateId, authToken, ct);
         }
-        catch
+        catch (Exception e)
         {
             // Every failure from the client, cancellation included, is rethrown as a new Exception
-            // with this message. The original exception is not attached.
+            // with this message and the original exception attached.
             _logger.TemplateFetchFailed();
-            throw new Exception("Unknown template id");
+            throw new Exception("Unknown template id", e);
         }
     }
 }

@@ -60,6 +60,7 @@ public class ServerTests
     [InlineData("a{transform-origin:0 0; transform:rotate(90deg);}", "a{}")]
     [InlineData("a{transform-origin:left}", "a{}")]
     [InlineData("a{color:red}", "a{color:red}")]
+    [InlineData("a{text-transform:uppercase; color:red}", "a{text-transform:uppercase; color:red}")]
     public void Template_patcher_strips_transforms(string template, string patched) => Assert.Equal(patched, TemplatePatcher.Patch(template));
 
     [Theory]

@@ -93,8 +93,8 @@ public class CachingHttpMessageHandler : DelegatingHandler
             request.Headers.IfNoneMatch.Add(new System.Net.Http.Headers.EntityTagHeaderValue(container.ETag));
         }
 
-        // Call source
-        var newResponse = await base.SendAsync(request, ct);
+        // Call source; the reply is disposed once read, as only the container is returned.
+        using var newResponse = await base.SendAsync(request, ct);
 
         // A 304 keeps the cached status and body, and only headers and the freshness time change.
         // Any other non-200 reply leaves the container untouched, and the old cached response is

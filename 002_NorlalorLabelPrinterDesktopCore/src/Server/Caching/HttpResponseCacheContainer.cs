@@ -44,13 +44,15 @@ public class HttpResponseCacheContainer
     {
         // We need to create new HttpResponseHeaders, but there is no public constructor.
         // Accessing Headers property creates new instance.
-        _headers = new HttpResponseMessage().Headers;
+        var copy = new HttpResponseMessage().Headers;
         // Entries are copied, so the cached headers do not depend on the upstream response object
-        // after it is disposed.
+        // after it is disposed. The copy is filled before it replaces the old one, so a concurrent
+        // reader never enumerates a collection being filled.
         foreach (var h in headers)
         {
-            _headers.Add(h.Key, h.Value);
+            copy.Add(h.Key, h.Value);
         }
+        _headers = copy;
     }
 
     /// <summary>
