@@ -6,10 +6,11 @@ namespace Norlalor.LabelPrinterDesktop.Windows.Logging;
 public static partial class LoggerExtensions
 {
     /// <summary>
-    /// Source-generated log methods. Event ids 2001–2010 must each stay unique within this class.
+    /// Source-generated log methods. Event ids 1013 and 2002–2010 must each stay unique within this
+    /// class.
     /// </summary>
     [LoggerMessage(
-        EventId = 2001,
+        EventId = 1013,
         Level = LogLevel.Information,
         Message = "Starting HTML rendering at {WidthPixels}x{HeightPixels} pixels")]
     public static partial void HtmlRenderingStarted(

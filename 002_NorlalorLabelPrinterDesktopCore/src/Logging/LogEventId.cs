@@ -19,7 +19,7 @@ public static class LogEventId
     public const int DocumentSentToSpooler = 1010;
     public const int TemplateContextMissing = 1011;
     public const int TemplateFetchFailed = 1012;
-    public const int HtmlRenderingStarted = 2001;
+    public const int HtmlRenderingStarted = 1013;
     public const int DocumentQueueSubmissionStarted = 2002;
     public const int DocumentQueueSubmissionFailed = 2003;
     public const int DocumentTrackingRegistered = 2004;

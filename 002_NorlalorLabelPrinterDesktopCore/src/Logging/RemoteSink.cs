@@ -115,8 +115,8 @@ public class RemoteSink : IBatchedLogEventSink, IDisposable
             additionalFields["Exception"] = logEvent.Exception.ToString();
         }
 
-        // Uses the property's rendered form, so a string property arrives in quotes.
-        var printerType = logEvent.Properties.GetValueOrDefault("PrinterType")?.ToString();
+        // Like the logger name, a scalar's raw value is taken, so a string arrives without quotes.
+        var printerType = (logEvent.Properties.GetValueOrDefault("PrinterType") as ScalarValue)?.Value?.ToString();
 
         if (!string.IsNullOrEmpty(printerType))
         {

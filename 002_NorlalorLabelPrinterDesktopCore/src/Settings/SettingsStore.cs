@@ -54,6 +54,7 @@ public class SettingsStore : ISettingsStore
         LoadSettingsFromFile();
 
         _initialized = true;
+        FlushSettingsToFile();
     }
 
     public SettingsField<string?> AuthToken { get; }
@@ -163,11 +164,14 @@ public class SettingsStore : ISettingsStore
     }
 
     /// <summary>
-    /// Writes the whole file each time. Errors are logged and swallowed, so in-memory values can
-    /// differ from the file.
+    /// Writes the whole file each time, once Initialize has loaded every field. Errors are logged
+    /// and swallowed, so in-memory values can differ from the file.
     /// </summary>
     private void FlushSettingsToFile()
     {
+        if (!_initialized)
+            return;
+
         try
         {
             var printSettings = PrintSettings.Get();
