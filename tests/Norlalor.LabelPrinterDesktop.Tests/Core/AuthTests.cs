@@ -80,7 +80,7 @@ public class AuthTests
     [Fact]
     public async Task Choosing_another_server_near_the_attempts_limit_leaves_the_new_session_polling_without_the_limit_error()
     {
-        using var host = Unregistered(Pending);
+        using var host = new CoreHost(CoreHost.Settings(token: null)).Start();
         var aChecks = 0;
         host.Http.Reply = c => c.Uri.AbsolutePath.EndsWith("/register") ? FakeHttp.Json(Registered)
             : FakeHttp.Json(c.Uri.Host == "a.test" && Interlocked.Increment(ref aChecks) <= 2 ? Failed : Pending);
