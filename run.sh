@@ -6,11 +6,11 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 root="$PWD"
-app_dir="${1:-$root/001_NorlalorLabelPrinterDesktopWindo/bin/Debug/net48}"
+app_dir="${1:-$root/src/Norlalor.LabelPrinterDesktop.Windows/bin/Debug/net48}"
 shift || true
 server_url="${LABEL_PRINTER_SERVER_URL:-http://127.0.0.1:5080}"
 
-dotnet build 001_NorlalorLabelPrinterDesktopWindo -v q -nologo
+dotnet build src/Norlalor.LabelPrinterDesktop.Windows -v q -nologo
 dotnet build stubs/LabelPrinterServer -v q -nologo
 if ! curl -s -o /dev/null "$server_url/stub/received"; then
     dotnet run --no-build --project stubs/LabelPrinterServer -- --urls "$server_url" > /tmp/label-printer-server.log 2>&1 &
