@@ -22,7 +22,7 @@ public class AuthInteractor : IDisposable
     private readonly AuthPresenter _presenter;
     private readonly IAuthManager _authManager;
     private readonly ServerEndpointsManager _serverEndpoints;
-    private CancellationTokenSource? _pollingTask;
+    private CancellationTokenSource? _pollingCts;
 
     private readonly IAsyncHelper _asyncHelper;
     private readonly IClock _clock;
@@ -78,15 +78,15 @@ public class AuthInteractor : IDisposable
     {
         // Cancels the previous loop; it stops at its next cancellation check, so two loops may
         // overlap briefly.
-        _pollingTask?.Cancel();
-        _pollingTask = new CancellationTokenSource();
+        _pollingCts?.Cancel();
+        _pollingCts = new CancellationTokenSource();
         _presenter.ClearError();
         // With no server selected nothing polls until the user picks one.
         if (_serverEndpoints.GetSelectedServer() != null)
         {
             // The token is captured now, so a later restart's new source does not affect this
             // loop.
-            _ = _asyncHelper.RunOrRestartApp(async () => await StartPolling(_pollingTask.Token));
+            _ = _asyncHelper.RunOrRestartApp(async () => await StartPolling(_pollingCts.Token));
         }
     }
 
@@ -139,7 +139,7 @@ public class AuthInteractor : IDisposable
 
     public void Dispose()
     {
-        _pollingTask?.Cancel();
+        _pollingCts?.Cancel();
 
         _presenter.ServerSelected -= HandleServerSelected;
         // Completes the view on disposal even when pairing did not finish.

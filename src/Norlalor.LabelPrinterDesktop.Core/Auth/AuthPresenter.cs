@@ -45,8 +45,7 @@ public class AuthPresenter : IDisposable
         _authView.SetServers(servers);
         var selectedServerConfig = servers.FirstOrDefault(x => x.BaseUri == selectedServer);
         // No matching server gives index -1.
-        var selectedServerIndex = Array.IndexOf(servers, selectedServerConfig);
-        _authView.SelectedServerIndex = selectedServerIndex;
+        _authView.SelectedServerIndex = Array.IndexOf(servers, selectedServerConfig);
     });
 
     /// <summary>

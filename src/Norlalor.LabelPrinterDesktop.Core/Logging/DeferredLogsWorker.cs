@@ -41,10 +41,10 @@ public class DeferredLogsWorker {
     }
 
     private async Task WriteDeferredLogs(CancellationToken ct) {
-        var readAllLinesAsync = await _fileSystem.ReadAllLinesAsync(_pathOptions.DeferredLogFilePath, ct);
+        var lines = await _fileSystem.ReadAllLinesAsync(_pathOptions.DeferredLogFilePath, ct);
         // Blank lines are skipped. A line that is not valid JSON throws and ends the whole replay,
         // so lines already replayed are logged again if this runs once more.
-        foreach (var line in readAllLinesAsync.Where(x => !string.IsNullOrWhiteSpace(x))) {
+        foreach (var line in lines.Where(x => !string.IsNullOrWhiteSpace(x))) {
             var logEntry = JsonSerializer.Deserialize<LogEntry>(line, _jsonSerializerOptions);
             // A JSON null line deserializes to null and is skipped.
             if (logEntry != null) {

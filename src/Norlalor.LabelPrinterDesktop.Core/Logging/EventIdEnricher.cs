@@ -9,14 +9,14 @@ public sealed class EventIdEnricher : ILogEventEnricher {
     /// </summary>
     public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory) {
         logEvent.Properties.TryGetValue("EventId", out var eventIdProperty);
-        var stringPropertyValue =
+        var eventId =
             GetValue<int>(eventIdProperty, "Id");
-        var stringPropertyValue1 =
+        var eventName =
             GetValue<string>(eventIdProperty, "Name");
         // Id 0 or a missing EventId gives a null EventId. EventName is null when Name is absent.
-        logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("EventId", stringPropertyValue == 0 ? null : stringPropertyValue));
+        logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("EventId", eventId == 0 ? null : eventId));
         logEvent.AddOrUpdateProperty(
-            propertyFactory.CreateProperty("EventName", stringPropertyValue1));
+            propertyFactory.CreateProperty("EventName", eventName));
     }
 
     private static T? GetValue<T>(LogEventPropertyValue? eventIdProperty, string propertyName) {

@@ -58,11 +58,11 @@ public class RemoteSink : IBatchedLogEventSink, IDisposable
         // Waits for the token store so batches carry country and unit. If the application starts
         // stopping first, WaitAsync throws and this batch is not sent.
         await _tokenStore.WaitForInitialization().WaitAsync(_applicationManager.ApplicationStopping);
-        var     authCookieValue          = _tokenStore.GetAuthToken();
+        var token = _tokenStore.GetAuthToken();
         // Both stay null when there is no auth token, and entries then go out without Country or
         // PizzeriaId.
-        var     countryId                = authCookieValue?.GetCountryIdFromAuthToken();
-        var     unitId                   = authCookieValue?.GetUnitIdFromAuthToken();
+        var countryId = token?.GetCountryIdFromAuthToken();
+        var unitId = token?.GetUnitIdFromAuthToken();
 
         request.Content = JsonContent.Create(
             batch.Select(e => MapToLogEntry(e, countryId, unitId)),
@@ -106,8 +106,7 @@ public class RemoteSink : IBatchedLogEventSink, IDisposable
         // quotes that property rendering adds.
         if (logEvent.Properties.GetValueOrDefault("SourceContext") is ScalarValue sourceContext)
         {
-            var loggerName = sourceContext.Value?.ToString();
-            additionalFields["LoggerName"] = loggerName!;
+            additionalFields["LoggerName"] = sourceContext.Value?.ToString()!;
         }
 
         if (logEvent.Exception != null)

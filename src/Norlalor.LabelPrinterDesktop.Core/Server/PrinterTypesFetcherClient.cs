@@ -26,8 +26,7 @@ public class PrinterTypesFetcherClient : IPrinterTypesFetcherClient
         var msg = new HttpRequestMessage(HttpMethod.Get, uri);
         // The token is sent on this request only, not as a client default header.
         msg.Headers.Add("AuthToken", authToken);
-        var responseTask = _httpClient.SendAsync(msg, ct);
-        var response = await responseTask.ReadResponseAsJson<GetPrinterTypesResponse>(_jsonSerializerOptions, ct);
+        var response = await _httpClient.SendAsync(msg, ct).ReadResponseAsJson<GetPrinterTypesResponse>(_jsonSerializerOptions, ct);
         return response.PrinterTypes;
     }
 }

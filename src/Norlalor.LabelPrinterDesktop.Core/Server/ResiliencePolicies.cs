@@ -27,9 +27,7 @@ public static class ResiliencePolicies
             // Base delay is 2^n ms: retry 1 is 2 ms, retry 10 is 1024 ms, then scaled by a factor
             // near 1.
             var retryInterval = Math.Pow(2, retryNumber);
-            var sleepDuration = TimeSpan.FromMilliseconds(retryInterval * Random.Shared.NextDoubleBetween(0.9, 1.1));
-
-            return sleepDuration;
+            return TimeSpan.FromMilliseconds(retryInterval * Random.Shared.NextDoubleBetween(0.9, 1.1));
         };
     }
 }

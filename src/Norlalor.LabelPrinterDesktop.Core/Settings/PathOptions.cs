@@ -27,9 +27,7 @@ public class PathOptions
     internal static string GetLocalAppDir()
     {
         const string localAppDataDir = "dodolabelprinter";
-        string localAppDataDirPath = Path.Combine(
+        return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), localAppDataDir);
-
-        return localAppDataDirPath;
     }
 }

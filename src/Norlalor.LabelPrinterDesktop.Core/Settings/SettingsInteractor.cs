@@ -133,9 +133,9 @@ public sealed class SettingsInteractor : IDisposable
         {
             // With CancellationToken.None this can wait for as long as there is no selected server
             // and no sign-in token.
-            var allPrinters = await _printerTypesFetcher.WaitForPrinterTypes(CancellationToken.None);
+            var printerTypes = await _printerTypesFetcher.WaitForPrinterTypes(CancellationToken.None);
 
-            printSettings.SetPrinterTypes(allPrinters);
+            printSettings.SetPrinterTypes(printerTypes);
             _store.PrintSettings.Set(printSettings);
             _view.SetPrinters(printSettings.GetPrinters());
         }

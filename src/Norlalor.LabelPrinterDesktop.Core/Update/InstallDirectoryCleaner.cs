@@ -32,10 +32,10 @@ public class InstallDirectoryCleaner : IInstallDirectoryCleaner
 
     private void RemoveUpdateScriptFile()
     {
-        var updateFilePath = PathCombine(_config.LocalAppDir, _config.UpdaterScriptFileName);
-        if (FileExists(updateFilePath))
+        var updateScriptFilePath = PathCombine(_config.LocalAppDir, _config.UpdaterScriptFileName);
+        if (FileExists(updateScriptFilePath))
         {
-            FileDelete(updateFilePath);
+            FileDelete(updateScriptFilePath);
         }
     }
 

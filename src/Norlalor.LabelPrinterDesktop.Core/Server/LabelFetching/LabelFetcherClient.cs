@@ -113,9 +113,9 @@ public class LabelFetcherClient : ILabelFetcherClient, IDisposable
         var builder = new HubConnectionBuilder();
 
         // use our own logger to log Hub connection errors
-        builder.ConfigureLogging(builder =>
+        builder.ConfigureLogging(logging =>
         {
-            builder.AddProvider(_loggerProvider);
+            logging.AddProvider(_loggerProvider);
         });
 
         var skipNegotiation = GetSkipNegotiation(authToken);
