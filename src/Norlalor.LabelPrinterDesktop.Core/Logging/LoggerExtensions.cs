@@ -9,21 +9,21 @@ namespace Norlalor.LabelPrinterDesktop.Core.Logging;
 public static partial class LoggerExtensions
 {
     [LoggerMessage(
-        EventId = 1001,
+        EventId = LogEventId.LabelReceived,
         Level = LogLevel.Information,
         Message = "Received label: {@Label}"
     )]
     public static partial void LabelReceived(this ILogger logger, Label label);
 
     [LoggerMessage(
-        EventId = 1002,
+        EventId = LogEventId.LabelDiscardedDuringTermination,
         Level = LogLevel.Information,
         Message = "Discarding label due to in progress termination"
     )]
     public static partial void LabelDiscardedDuringTermination(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 1004,
+        EventId = LogEventId.TemplateFetchStarted,
         Level = LogLevel.Information,
         Message = "Fetching template"
     )]
@@ -34,7 +34,7 @@ public static partial class LoggerExtensions
     /// record as the entry's exception.
     /// </summary>
     [LoggerMessage(
-        EventId = 1003,
+        EventId = LogEventId.LabelProcessingFailed,
         Level = LogLevel.Error,
         Message = "Label processing failed"
     )]
@@ -45,56 +45,56 @@ public static partial class LoggerExtensions
     /// without the other breaks code generation.
     /// </summary>
     [LoggerMessage(
-        EventId = 1005,
+        EventId = LogEventId.HtmlRendered,
         Level = LogLevel.Information,
         Message = "Label was converted to HTML of length {Length} characters"
     )]
     public static partial void HtmlRendered(this ILogger logger, int length);
 
     [LoggerMessage(
-        EventId = 1006,
+        EventId = LogEventId.DocumentContentRendered,
         Level = LogLevel.Information,
         Message = "Document content rendered ({Bytes} bytes)"
     )]
     public static partial void DocumentContentRendered(this ILogger logger, int bytes);
 
     [LoggerMessage(
-        EventId = 1007,
+        EventId = LogEventId.ImageRendered,
         Level = LogLevel.Information,
         Message = "HTML was rendered to {Bytes} bytes image"
     )]
     public static partial void ImageRendered(this ILogger logger, int bytes);
 
     [LoggerMessage(
-        EventId = 1008,
+        EventId = LogEventId.EmbeddedTestTemplateSelected,
         Level = LogLevel.Information,
         Message = "Using embedded template for test label"
     )]
     public static partial void EmbeddedTestTemplateSelected(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 1009,
+        EventId = LogEventId.DocumentSendingToSpooler,
         Level = LogLevel.Information,
         Message = "Sending document to printer via spooler"
     )]
     public static partial void DocumentSendingToSpooler(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 1010,
+        EventId = LogEventId.DocumentSentToSpooler,
         Level = LogLevel.Information,
         Message = "Document successfully sent to spooler"
     )]
     public static partial void DocumentSentToSpooler(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 1011,
+        EventId = LogEventId.TemplateContextMissing,
         Level = LogLevel.Error,
         Message = "Attempt to get Template without serverBaseUri or authToken"
     )]
     public static partial void TemplateContextMissing(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 1012,
+        EventId = LogEventId.TemplateFetchFailed,
         Level = LogLevel.Error,
         Message = "Failed to fetch template info"
     )]
@@ -105,21 +105,21 @@ public static partial class LoggerExtensions
     /// belongs to one message, so new events need unused IDs.
     /// </summary>
     [LoggerMessage(
-        EventId = 3001,
+        EventId = LogEventId.HubConnectionStarting,
         Level = LogLevel.Information,
         Message = "HubConnection starting"
     )]
     public static partial void HubConnectionStarting(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3002,
+        EventId = LogEventId.HubConnectionStarted,
         Level = LogLevel.Information,
         Message = "HubConnection successfully started"
     )]
     public static partial void HubConnectionStarted(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3003,
+        EventId = LogEventId.HubLabelReceived,
         Level = LogLevel.Information,
         Message = "Received label for processing"
     )]
@@ -127,21 +127,21 @@ public static partial class LoggerExtensions
 
 
     [LoggerMessage(
-        EventId = 3004,
+        EventId = LogEventId.HubLabelDiscardedPrinterNotConfigured,
         Level = LogLevel.Warning,
         Message = "Discarding label because printer is not configured"
     )]
     public static partial void HubLabelDiscardedPrinterNotConfigured(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3005,
+        EventId = LogEventId.HubConnectionClosedGracefully,
         Level = LogLevel.Information,
         Message = "HubConnection successfully closed"
     )]
     public static partial void HubConnectionClosedGracefully(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3006,
+        EventId = LogEventId.HubConnectionClosedAuthorizationFailed,
         Level = LogLevel.Warning,
         Message = "HubConnection closed due to authorization failure"
     )]
@@ -150,7 +150,7 @@ public static partial class LoggerExtensions
         Exception exception);
 
     [LoggerMessage(
-        EventId = 3007,
+        EventId = LogEventId.HubConnectionClosedWithException,
         Level = LogLevel.Error,
         Message = "HubConnection closed due to an exception"
     )]
@@ -159,35 +159,35 @@ public static partial class LoggerExtensions
         Exception exception);
 
     [LoggerMessage(
-        EventId = 3008,
+        EventId = LogEventId.HubConnectionStopping,
         Level = LogLevel.Information,
         Message = "HubConnection stopping"
     )]
     public static partial void HubConnectionStopping(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3009,
+        EventId = LogEventId.HubConnectionStopped,
         Level = LogLevel.Information,
         Message = "HubConnection successfully stopped"
     )]
     public static partial void HubConnectionStopped(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3010,
+        EventId = LogEventId.HubConfirmSending,
         Level = LogLevel.Information,
         Message = "Sending Confirm"
     )]
     public static partial void HubConfirmSending(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3011,
+        EventId = LogEventId.HubConfirmSent,
         Level = LogLevel.Information,
         Message = "Confirm successfully sent"
     )]
     public static partial void HubConfirmSent(this ILogger logger);
 
     [LoggerMessage(
-        EventId = 3012,
+        EventId = LogEventId.HubConnectionDisposed,
         Level = LogLevel.Information,
         Message = "HubConnection was disposed"
     )]

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Norlalor.LabelPrinterDesktop.Core.Logging;
 using System;
 
 namespace Norlalor.LabelPrinterDesktop.Windows.Logging;
@@ -10,7 +11,7 @@ public static partial class LoggerExtensions
     /// class.
     /// </summary>
     [LoggerMessage(
-        EventId = 1013,
+        EventId = LogEventId.HtmlRenderingStarted,
         Level = LogLevel.Information,
         Message = "Starting HTML rendering at {WidthPixels}x{HeightPixels} pixels")]
     public static partial void HtmlRenderingStarted(
@@ -19,7 +20,7 @@ public static partial class LoggerExtensions
         int heightPixels);
 
     [LoggerMessage(
-        EventId = 2002,
+        EventId = LogEventId.DocumentQueueSubmissionStarted,
         Level = LogLevel.Information,
         Message = "Submitting document to Windows print queue")]
     public static partial void DocumentQueueSubmissionStarted(this ILogger logger);
@@ -28,7 +29,7 @@ public static partial class LoggerExtensions
     /// The Exception parameter becomes the entry's exception and fills no placeholder.
     /// </summary>
     [LoggerMessage(
-        EventId = 2003,
+        EventId = LogEventId.DocumentQueueSubmissionFailed,
         Level = LogLevel.Error,
         Message = "Failed to submit document to Windows print queue")]
     public static partial void DocumentQueueSubmissionFailed(
@@ -36,7 +37,7 @@ public static partial class LoggerExtensions
         Exception exception);
 
     [LoggerMessage(
-        EventId = 2004,
+        EventId = LogEventId.DocumentTrackingRegistered,
         Level = LogLevel.Information,
         Message = "Registered document {DocumentName} for print queue tracking")]
     public static partial void DocumentTrackingRegistered(
@@ -44,7 +45,7 @@ public static partial class LoggerExtensions
         string documentName);
 
     [LoggerMessage(
-        EventId = 2005,
+        EventId = LogEventId.QueueSuccessCallbackInvoking,
         Level = LogLevel.Information,
         Message = "Document {DocumentName} left print queue; invoking success callback")]
     public static partial void QueueSuccessCallbackInvoking(
@@ -52,7 +53,7 @@ public static partial class LoggerExtensions
         string documentName);
 
     [LoggerMessage(
-        EventId = 2006,
+        EventId = LogEventId.QueueSuccessCallbackCompleted,
         Level = LogLevel.Information,
         Message = "Success callback completed after document {DocumentName} left print queue")]
     public static partial void QueueSuccessCallbackCompleted(
@@ -64,7 +65,7 @@ public static partial class LoggerExtensions
     /// this entry.
     /// </summary>
     [LoggerMessage(
-        EventId = 2007,
+        EventId = LogEventId.StaleDocumentCancellationStarted,
         Level = LogLevel.Warning,
         Message = "Cancelling stale document {DocumentName} from print queue")]
     public static partial void StaleDocumentCancellationStarted(
@@ -72,7 +73,7 @@ public static partial class LoggerExtensions
         string documentName);
 
     [LoggerMessage(
-        EventId = 2008,
+        EventId = LogEventId.QueueCleaningFailed,
         Level = LogLevel.Error,
         Message = "Queue cleaning error")]
     public static partial void QueueCleaningFailed(
@@ -80,7 +81,7 @@ public static partial class LoggerExtensions
         Exception exception);
 
     [LoggerMessage(
-        EventId = 2009,
+        EventId = LogEventId.QueueObservingFailed,
         Level = LogLevel.Error,
         Message = "Queue observing error")]
     public static partial void QueueObservingFailed(
@@ -92,7 +93,7 @@ public static partial class LoggerExtensions
     /// text.
     /// </summary>
     [LoggerMessage(
-        EventId = 2010,
+        EventId = LogEventId.QueueActionFailed,
         Level = LogLevel.Error,
         Message = "Error occured by calling action for document {DocumentName}")]
     public static partial void QueueActionFailed(
