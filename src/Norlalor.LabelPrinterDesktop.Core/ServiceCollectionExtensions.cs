@@ -30,7 +30,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<JsonSerializerOptionsProvider>();
 
         services
-            .AddHttpClient("LoggingSink")
+            .AddHttpClient(Constants.NamedHttpClients.LoggingSink)
             .AddPolicyHandler(ResiliencePolicies.GetLoggingSinkRetryPolicy());
 
         services.AddSingleton<IAsyncHelper, AsyncHelper>();

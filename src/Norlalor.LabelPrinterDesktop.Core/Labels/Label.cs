@@ -21,7 +21,7 @@ public static class LabelFactory
             ["Version"] = version ?? string.Empty,
         };
         // Each test label gets a fresh UUIDv7 id, so the deduplication filter never drops it.
-        return new Label(Primitives.Uuid.CreateVersion7().ToString(), TemplateId: "TestCommonTemplate", 0, fields, 1);
+        return new Label(Primitives.Uuid.CreateVersion7().ToString(), TemplateId: Constants.TemplateIds.TestTemplateId, 0, fields, 1);
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ public class RemoteSink : IBatchedLogEventSink, IDisposable
         JsonSerializerOptionsProvider jsonSerializerOptionsProvider,
         IApplicationManager applicationManager)
     {
-        _httpClient             = httpClientFactory.CreateClient("LoggingSink");
+        _httpClient             = httpClientFactory.CreateClient(Constants.NamedHttpClients.LoggingSink);
         _tokenStore             = tokenStore;
         _serverEndpointsManager = serverEndpointsManager;
         _clock                  = clock;

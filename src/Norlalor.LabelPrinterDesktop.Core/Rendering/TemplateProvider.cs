@@ -63,7 +63,7 @@ public class TemplateProvider : ITemplateProvider
     {
         // Ordinal, case-sensitive match. Only this exact id selects the embedded template, which
         // needs no server or token.
-        return label.TemplateId.Equals("TestCommonTemplate");
+        return label.TemplateId.Equals(Constants.TemplateIds.TestTemplateId);
     }
 
     private async Task<TemplateInfo> GetTemplateInfo(Label label, CancellationToken ct)

@@ -38,9 +38,9 @@ public class HeadersManager
 
     private void AddDefaultHeaders(Action<string, string> add)
     {
-        add("AppVersion", _clientInfoProvider.AppVersionWithPrefix);
-        add("User-Agent", _userAgentHeader);
-        add("Accept-Language", System.Globalization.CultureInfo.CurrentCulture.ToString());
+        add(Constants.HeaderNames.AppVersion, _clientInfoProvider.AppVersionWithPrefix);
+        add(Constants.HeaderNames.UserAgent, _userAgentHeader);
+        add(Constants.HeaderNames.AcceptLanguage, System.Globalization.CultureInfo.CurrentCulture.ToString());
     }
 
     /// <summary>

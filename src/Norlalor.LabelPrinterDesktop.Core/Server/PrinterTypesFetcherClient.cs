@@ -25,7 +25,7 @@ public class PrinterTypesFetcherClient : IPrinterTypesFetcherClient
         var uri = new Uri(serverBaseUri, "/printer-types");
         var msg = new HttpRequestMessage(HttpMethod.Get, uri);
         // The token is sent on this request only, not as a client default header.
-        msg.Headers.Add("AuthToken", authToken);
+        msg.Headers.Add(Constants.HeaderNames.AuthToken, authToken);
         var response = await _httpClient.SendAsync(msg, ct).ReadResponseAsJson<GetPrinterTypesResponse>(_jsonSerializerOptions, ct);
         return response.PrinterTypes;
     }

@@ -27,7 +27,7 @@ public class TemplatesClient : ITemplatesClient
         
         var request = new HttpRequestMessage(HttpMethod.Get, uri);
         // The token goes in a custom "AuthToken" header rather than Authorization.
-        request.Headers.Add("AuthToken", authToken);
+        request.Headers.Add(Constants.HeaderNames.AuthToken, authToken);
         
         // There can be an issue with getting TemplateInfo but it should be logged on the server side
         return await _httpClient.SendAsync(request, ct).ReadResponseAsJson<TemplateInfo>(_jsonSerializerOptions, ct);

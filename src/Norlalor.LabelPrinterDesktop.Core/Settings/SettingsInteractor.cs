@@ -177,7 +177,7 @@ public sealed class SettingsInteractor : IDisposable
         _labelProcessor.HandleLabel(testLabel, e.PrinterSettings, _ => Task.CompletedTask, CancellationToken.None);
     }
 
-    private static int LabelSizeToPixels(int size) => (size * 8) - TestLabelPadding;
+    private static int LabelSizeToPixels(int size) => (size * Constants.Rendering.DefaultPixelsPerMillimeter) - TestLabelPadding;
 
     private void HandleSettingsShown(object? _, EventArgs e)
     {

@@ -65,7 +65,7 @@ internal class AuthClient : IAuthClient
         request.RequestUri = _serverEndpoints.AuthDevicesRefreshTokenUri;
         // The token goes in a custom "AuthToken" header. The request is built by hand because
         // PostAsync takes no per-request headers.
-        request.Headers.Add("AuthToken", authToken);
+        request.Headers.Add(Constants.HeaderNames.AuthToken, authToken);
         var result = await _httpClient.SendAsync(request, ct)
             .ReadResponseAsJson<RefreshTokenResponse>(_jsonSerializerOptions, ct);
 

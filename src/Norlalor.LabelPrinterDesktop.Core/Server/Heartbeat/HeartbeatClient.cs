@@ -27,7 +27,7 @@ internal class HeartbeatClient : IHeartbeatClient
     {
         // The factory returns a new HttpClient each call, so the header added below does not pile
         // up across heartbeats.
-        var client = _httpClientFactory.CreateClient("LabelPrinterServer");
+        var client = _httpClientFactory.CreateClient(HeartbeatServiceCollectionExtensions.ClientName);
 
         // Throws when no server is selected, before the token is checked.
         var uri = _serverEndpoints.HeartbeatUri;
@@ -36,7 +36,7 @@ internal class HeartbeatClient : IHeartbeatClient
         var authToken = _authTokenStore.GetAuthToken();
         if (!String.IsNullOrEmpty(authToken))
         {
-            client.DefaultRequestHeaders.TryAddWithoutValidation("AuthToken", authToken);
+            client.DefaultRequestHeaders.TryAddWithoutValidation(Constants.HeaderNames.AuthToken, authToken);
         }
         else
         {

@@ -122,9 +122,9 @@ public class LabelFetcherClient : ILabelFetcherClient, IDisposable
         
         builder.WithUrl(printHubUri, options =>
         {
-            options.Headers.Add("AuthToken", authToken);
+            options.Headers.Add(Constants.HeaderNames.AuthToken, authToken);
             _headersManager.AddDefaultHeaders(options.Headers);
-            options.Headers.Add("AppInstanceId", GetAppInstanceId());
+            options.Headers.Add(Constants.HeaderNames.AppInstanceId, GetAppInstanceId());
             
             // we configure SignalR to be faster to convert to web sockets
             if (skipNegotiation)
