@@ -12,19 +12,19 @@ namespace Norlalor.LabelPrinterDesktop.Windows.Printing;
 public class PrintJobsCollection : IEnumerable<IPrintJob>, IDisposable
 {
     private readonly IEnumerable<IPrintJob> _jobs;
-    private readonly IDisposable _printer;
+    private readonly IDisposable _printServer;
     private readonly IEnumerable<IDisposable> _printerQueues;
 
-    public PrintJobsCollection(IEnumerable<IPrintJob> jobs, IDisposable printer, IEnumerable<IDisposable> printerQueues)
+    public PrintJobsCollection(IEnumerable<IPrintJob> jobs, IDisposable printServer, IEnumerable<IDisposable> printerQueues)
     {
         _jobs = jobs;
-        _printer = printer;
+        _printServer = printServer;
         _printerQueues = printerQueues;
     }
 
     public void Dispose()
     {
-        _printer.Dispose();
+        _printServer.Dispose();
 
         foreach (var printerQueue in _printerQueues)
         {

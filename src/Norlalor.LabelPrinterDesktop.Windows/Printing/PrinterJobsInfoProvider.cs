@@ -19,9 +19,7 @@ public class PrinterJobsInfoProvider : IPrinterJobsInfoProvider
             // Jobs are read once here. The Select is lazy, so new PrintJob wrappers are built on each
             // enumeration.
             var printerJobs = printQueue.GetPrintJobInfoCollection().ToArray();
-            var printJobInfoCollection = printerJobs.Select(job => new PrintJob(job));
-
-            return new PrintJobsCollection(printJobInfoCollection, printServer, [printQueue]);
+            return new PrintJobsCollection(printerJobs.Select(job => new PrintJob(job)), printServer, [printQueue]);
         }
         catch
         {
@@ -47,8 +45,6 @@ public class PrinterJobsInfoProvider : IPrinterJobsInfoProvider
             })
             .ToArray();
 
-        var printJobInfoCollection = printerJobs.Select(job => new PrintJob(job));
-
-        return new PrintJobsCollection(printJobInfoCollection, printServer, printQueues);
+        return new PrintJobsCollection(printerJobs.Select(job => new PrintJob(job)), printServer, printQueues);
     }
 }

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CefSharp;
 using CefSharp.DevTools.Page;
 using CefSharp.OffScreen;
+using Norlalor.LabelPrinterDesktop.Core;
 using Norlalor.LabelPrinterDesktop.Core.Common;
 using Norlalor.LabelPrinterDesktop.Core.Rendering;
 using Norlalor.LabelPrinterDesktop.Windows.Logging;
@@ -39,7 +40,7 @@ public sealed class CefSharpHtmlRenderer : IHtmlRenderer, ICefSharpHtmlRenderer,
         {
             BrowserSubprocessPath = Path.ChangeExtension(typeof(Program).Assembly.Location, ".exe"),
             CefCommandLineArgs = { "disable-gpu-shader-disk-cache" },
-            LogFile = Path.Combine(_pathOptions.Value.CefLogFilePath),
+            LogFile = _pathOptions.Value.CefLogFilePath,
             LogSeverity = LogSeverity.Warning,
             CachePath = _pathOptions.Value.CefCachePath,
         };
@@ -94,8 +95,8 @@ public sealed class CefSharpHtmlRenderer : IHtmlRenderer, ICefSharpHtmlRenderer,
             throw new InvalidOperationException("Browser must be initialized before rendering");
         }
 
-        var pxWidth = width.ToPixels(8);
-        var pxHeight = height.ToPixels(8);
+        var pxWidth = width.ToPixels(Constants.Rendering.DefaultPixelsPerMillimeter);
+        var pxHeight = height.ToPixels(Constants.Rendering.DefaultPixelsPerMillimeter);
 
         _browser.Size = new(pxWidth, pxHeight);
         _logger.HtmlRenderingStarted(pxWidth, pxHeight);
