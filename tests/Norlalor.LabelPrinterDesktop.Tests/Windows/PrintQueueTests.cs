@@ -36,7 +36,7 @@ public sealed class PrintQueueTests : IClock, IPrinterJobsInfoProvider, IDisposa
         Add("P1", "Doc");
         Add("P1", null);
         var runs = 0;
-        Start().ManageDocument("doc", () => Interlocked.Increment(ref runs) == 1 ? throw new IOException() : Task.CompletedTask);
+        Start("doc", () => Interlocked.Increment(ref runs) == 1 ? throw new IOException() : Task.CompletedTask);
         await Passes(3);
         Assert.Equal(0, runs);
 
@@ -52,20 +52,20 @@ public sealed class PrintQueueTests : IClock, IPrinterJobsInfoProvider, IDisposa
         var stale = Add("P1", "stale", 11);
         var kept = new[] { Add("P1", "printed", 11, printed: true), Add("P1", "deleting", 11, deleting: true), Add("P1", "fresh", 9), Add("P2", "other printer", 11) };
         var ran = false;
-        var manager = Start();
-        manager.ManageDocument("stale", () => { ran = true; return Task.CompletedTask; });
+        Start("stale", () => { ran = true; return Task.CompletedTask; });
         await CoreHost.Until(() => stale.Cancelled);
         await Passes(3);
         Assert.All(kept, j => Assert.False(j.Cancelled, j.Name));
         Assert.False(ran);
     }
 
-    private PrintQueueManager Start()
+    private void Start(string documentName, Func<Task> onSuccess)
     {
         var options = Options.Create(new PrintSpoolerOptions { DocumentTtl = TimeSpan.FromMinutes(10) });
         var manager = new PrintQueueManager(this, _host.Start().Get<ISettingsStore>(), this, options, _host.Get<IAsyncHelper>(), NullLogger<PrintQueueManager>.Instance);
+        // Registered before the loops run, as the program registers a document while its job is queued.
+        manager.ManageDocument(documentName, onSuccess);
         manager.Start();
-        return manager;
     }
 
     private Job Add(string printer, string? name, int minutesOld = 0, bool printed = false, bool deleting = false)
